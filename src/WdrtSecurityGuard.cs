@@ -12,7 +12,7 @@ namespace FenroVo.WDRT.Agent
 
         private static readonly HashSet<string> AllowedOrigins = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "https://toolsite.example", "https://www.toolsite.example",
+            "https://fenrovo.net", "https://toolsite.example", "https://www.toolsite.example",
             "http://localhost:3005", "http://127.0.0.1:3005", "http://localhost:3000"
         };
 

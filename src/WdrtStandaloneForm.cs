@@ -99,6 +99,10 @@ namespace FenroVo.WDRT.Agent
             LogLine("Loopback API bound exclusively to http://127.0.0.1:" + 47831);
             LogLine("Offline Resilience: Removal operations continue locally even if browser/internet disconnects.");
             LogLine("Enter Pairing PIN [" + _server.ActivePairingPin + "] on https://fenrovo.net/wps-removal or operate directly below.");
+
+            // Raised on a server thread, so the log line is marshalled to the UI thread.
+            _server.OnPairingRequested += origin => BeginInvoke((Action)(() =>
+                LogLine("Pairing requested by " + origin + ": enter PIN [" + _server.ActivePairingPin + "] on that site to approve.")));
         }
 
         private static Button CreateButton(string text, Color bg)
