@@ -550,8 +550,10 @@ namespace FenroVo.WDRT.Agent
                                 UseShellExecute = false,
                                 WindowStyle = ProcessWindowStyle.Hidden
                             };
-                            Process sp = Process.Start(psi);
-                            if (sp != null) sp.WaitForExit(5000);
+                            using (Process sp = Process.Start(psi))
+                            {
+                                if (sp != null) sp.WaitForExit(5000);
+                            }
                         }
                         catch { }
                         actions.Add(new WdrtActionResult { ActionId = "ACT-" + f.Id, OperationType = "STOP_DISABLE_SERVICE", TargetPath = f.TargetLocation, Status = "executed", Message = "Stopped and unregistered WPS Service: " + svcName });
@@ -564,8 +566,10 @@ namespace FenroVo.WDRT.Agent
                             UseShellExecute = false,
                             WindowStyle = ProcessWindowStyle.Hidden
                         };
-                        Process sp = Process.Start(psi);
-                        if (sp != null) sp.WaitForExit(5000);
+                        using (Process sp = Process.Start(psi))
+                        {
+                            if (sp != null) sp.WaitForExit(5000);
+                        }
                         actions.Add(new WdrtActionResult { ActionId = "ACT-" + f.Id, OperationType = "DELETE_SCHEDULED_TASK", TargetPath = f.TargetLocation, Status = "executed", Message = "Deleted persistent scheduled task: " + f.TargetLocation });
                     }
                     else if (f.Category == "startup")
@@ -622,8 +626,10 @@ namespace FenroVo.WDRT.Agent
                                         CreateNoWindow = true,
                                         UseShellExecute = false
                                     };
-                                    Process p = Process.Start(psi);
-                                    if (p != null) p.WaitForExit(15000);
+                                    using (Process p = Process.Start(psi))
+                                    {
+                                        if (p != null) p.WaitForExit(15000);
+                                    }
                                     // Only the first uninstaller found is run, with a 15 second
                                     // wait. The loop also stops if that uninstaller fails to
                                     // start, so the other candidate paths are never tried after a
@@ -649,8 +655,10 @@ namespace FenroVo.WDRT.Agent
                                         CreateNoWindow = true,
                                         UseShellExecute = false
                                     };
-                                    Process p = Process.Start(psi);
-                                    if (p != null) p.WaitForExit(3000);
+                                    using (Process p = Process.Start(psi))
+                                    {
+                                        if (p != null) p.WaitForExit(3000);
+                                    }
                                 }
                             }
                         }
@@ -703,9 +711,9 @@ namespace FenroVo.WDRT.Agent
                         if (path.StartsWith("HKCU\\", StringComparison.OrdinalIgnoreCase))
                         {
                             // Deletes the whole UserChoice subkey for the extension, so Windows
-                            // falls back to its own default handler. An error here is swallowed
-                            // and the action is still reported as executed.
-                            try { Registry.CurrentUser.DeleteSubKeyTree(path.Substring(5), false); } catch { }
+                            // falls back to its own default handler. An error here reaches the
+                            // per-finding handler and the action is recorded as "failed".
+                            Registry.CurrentUser.DeleteSubKeyTree(path.Substring(5), false);
                         }
                         actions.Add(new WdrtActionResult { ActionId = "ACT-" + f.Id, OperationType = "RESTORE_FILE_ASSOCIATION", TargetPath = f.TargetLocation, Status = "executed", Message = "Reset hijacked file association to Windows defaults: " + f.ItemName });
                     }
@@ -725,7 +733,7 @@ namespace FenroVo.WDRT.Agent
                     }
                     else
                     {
-                        actions.Add(new WdrtActionResult { ActionId = "ACT-" + f.Id, OperationType = f.Category.ToUpperInvariant(), TargetPath = f.TargetLocation, Status = "executed", Message = "Processed target: " + f.ItemName });
+                        actions.Add(new WdrtActionResult { ActionId = "ACT-" + f.Id, OperationType = f.Category.ToUpperInvariant(), TargetPath = f.TargetLocation, Status = "skipped", Message = "Not removed (unverified target): " + f.ItemName });
                     }
                 }
                 catch (Exception ex)

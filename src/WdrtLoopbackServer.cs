@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace FenroVo.WDRT.Agent
@@ -18,6 +19,10 @@ namespace FenroVo.WDRT.Agent
         private TcpListener _listener;
         private Thread _thread;
         private volatile bool _running;
+        // Wrong PINs are counted; once the limit is reached no PIN is accepted until the agent restarts.
+        private const int MaxFailedPinAttempts = 5;
+        private readonly object _pinLock = new object();
+        private int _failedPinAttempts;
 
         public string ActivePairingPin { get; private set; }
         public bool SessionApproved { get; set; }
@@ -168,7 +173,14 @@ namespace FenroVo.WDRT.Agent
 
                     if (path.StartsWith("/v1/pair/verify") && method == "POST")
                     {
-                        if (body.Contains(ActivePairingPin))
+                        Match pinField = Regex.Match(body, "\"pin\"\\s*:\\s*\"?([0-9]+)");
+                        bool pinAccepted;
+                        lock (_pinLock)
+                        {
+                            pinAccepted = _failedPinAttempts < MaxFailedPinAttempts && pinField.Success && pinField.Groups[1].Value == ActivePairingPin;
+                            if (!pinAccepted) _failedPinAttempts++;
+                        }
+                        if (pinAccepted)
                         {
                             SessionApproved = true;
                             WdrtCoreEngine.AppendAuditLog("SESSION_PAIRED", "Origin=" + origin);
@@ -177,7 +189,9 @@ namespace FenroVo.WDRT.Agent
                         }
                         else
                         {
-                            WriteHttpResponse(stream, 401, origin, "{\"success\":false,\"error\":\"Invalid 6-digit approval PIN\"}");
+                            WriteHttpResponse(stream, 401, origin, _failedPinAttempts > MaxFailedPinAttempts
+                                ? "{\"success\":false,\"error\":\"Too many wrong PINs: restart the agent to pair\"}"
+                                : "{\"success\":false,\"error\":\"Invalid 6-digit approval PIN\"}");
                         }
                         return;
                     }
@@ -229,7 +243,9 @@ namespace FenroVo.WDRT.Agent
                 }
                 catch (Exception ex)
                 {
-                    WriteHttpResponse(stream, 500, "", "{\"success\":false,\"error\":\"" + WdrtSecurityGuard.EscapeJson(ex.Message) + "\"}");
+                    // The connection itself may be what failed, so this answer can throw too.
+                    try { WriteHttpResponse(stream, 500, "", "{\"success\":false,\"error\":\"" + WdrtSecurityGuard.EscapeJson(ex.Message) + "\"}"); }
+                    catch { }
                 }
             }
         }

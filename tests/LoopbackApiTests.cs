@@ -2,6 +2,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace FenroVo.WDRT.Agent.Tests
@@ -34,7 +37,23 @@ namespace FenroVo.WDRT.Agent.Tests
 
             Assert.Equal(true, AgentProfile.Json(AgentProfile.BodyOf(AgentProfile.Http("POST", "/v1/pair/request")))["requiresLocalPinApproval"]);
             Assert.StartsWith("HTTP/1.1 401", AgentProfile.Http("POST", "/v1/pair/verify", "", "{\"pin\":\"000000\"}"));
+            Assert.StartsWith("HTTP/1.1 401", AgentProfile.Http("POST", "/v1/pair/verify", "", "{\"pin\":\"9" + ListeningAgent.Pin + "9\"}"));
             Assert.Matches("^[0-9a-f]{64}$", _listening.Pair());
+        }
+
+        [Fact]
+        public void AClientThatDropsItsConnectionMidRequestLeavesTheAgentRunning()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", WdrtSecurityGuard.LoopbackPort))
+            {
+                byte[] partial = Encoding.ASCII.GetBytes("POST /v1/pair/verify HTTP/1.1\r\nHost: 127.0.0.1\r\n");
+                client.GetStream().Write(partial, 0, partial.Length);
+                Thread.Sleep(300);
+                client.LingerState = new LingerOption(true, 0);
+            }
+            Thread.Sleep(1000);
+            Assert.False(_listening.Agent.HasExited);
+            Assert.StartsWith("HTTP/1.1 200", AgentProfile.Http("GET", "/v1/health"));
         }
 
         [Fact]
@@ -90,6 +109,22 @@ namespace FenroVo.WDRT.Agent.Tests
             string preflight = AgentProfile.Http("OPTIONS", "/v1/scan/start", "Origin: http://localhost:3000\r\n");
             Assert.StartsWith("HTTP/1.1 204", preflight);
             Assert.Contains("Access-Control-Allow-Headers: Content-Type, X-WDRT-Session-Token", preflight);
+        }
+    }
+
+    public class PairingLockoutTests
+    {
+        [Fact]
+        public void FiveWrongPinsLockPairingUntilTheAgentRestarts()
+        {
+            using (ListeningAgent listening = new ListeningAgent())
+            {
+                for (int i = 0; i < 5; i++)
+                    Assert.StartsWith("HTTP/1.1 401", AgentProfile.Http("POST", "/v1/pair/verify", "", "{\"pin\":\"00000" + i + "\"}"));
+                string refused = AgentProfile.Http("POST", "/v1/pair/verify", "", "{\"pin\":\"" + ListeningAgent.Pin + "\"}");
+                Assert.StartsWith("HTTP/1.1 401", refused);
+                Assert.Contains("restart the agent", refused);
+            }
         }
     }
 }
