@@ -174,10 +174,11 @@ namespace FenroVo.WDRT.Agent
                     if (path.StartsWith("/v1/pair/verify") && method == "POST")
                     {
                         Match pinField = Regex.Match(body, "\"pin\"\\s*:\\s*\"?([0-9]+)");
-                        bool pinAccepted;
+                        bool lockedOut, pinAccepted;
                         lock (_pinLock)
                         {
-                            pinAccepted = _failedPinAttempts < MaxFailedPinAttempts && pinField.Success && pinField.Groups[1].Value == ActivePairingPin;
+                            lockedOut = _failedPinAttempts >= MaxFailedPinAttempts;
+                            pinAccepted = !lockedOut && pinField.Success && pinField.Groups[1].Value == ActivePairingPin;
                             if (!pinAccepted) _failedPinAttempts++;
                         }
                         if (pinAccepted)
@@ -189,7 +190,7 @@ namespace FenroVo.WDRT.Agent
                         }
                         else
                         {
-                            WriteHttpResponse(stream, 401, origin, _failedPinAttempts > MaxFailedPinAttempts
+                            WriteHttpResponse(stream, 401, origin, lockedOut
                                 ? "{\"success\":false,\"error\":\"Too many wrong PINs: restart the agent to pair\"}"
                                 : "{\"success\":false,\"error\":\"Invalid 6-digit approval PIN\"}");
                         }
