@@ -42,7 +42,7 @@ namespace FenroVo.WDRT.Agent
                     server.SetPairingPin(customPin);
                 }
                 server.Start();
-                Console.WriteLine("{\"status\":\"listening\",\"port\":" + 47831 + ",\"pairingPin\":\"" + server.ActivePairingPin + "\",\"hostname\":\"" + WdrtSecurityGuard.EscapeJson(Environment.MachineName) + "\"}");
+                Console.WriteLine("{\"status\":\"listening\",\"port\":" + WdrtSecurityGuard.LoopbackPort + ",\"pairingPin\":\"" + server.ActivePairingPin + "\",\"hostname\":\"" + WdrtSecurityGuard.EscapeJson(Environment.MachineName) + "\"}");
                 Console.Out.Flush();
 
                 // Block main thread until Ctrl+C / Ctrl+Break
@@ -67,7 +67,7 @@ namespace FenroVo.WDRT.Agent
                 string safePath;
                 WdrtCoreEngine.ExecuteResilientLocalRemoval(findings, true, out safePath);
 
-                Console.WriteLine("{\"selfTest\":\"PASSED\",\"agentVersion\":\"2.4.0\",\"securityGuardsVerified\":" +
+                Console.WriteLine("{\"selfTest\":\"PASSED\",\"agentVersion\":\"" + WdrtSecurityGuard.AgentVersion + "\",\"securityGuardsVerified\":" +
                     (originGood && hostGood && guardFs ? "true" : "false") + ",\"systemInfo\":" + WdrtCoreEngine.BuildSystemInfoJson() +
                     ",\"realFindingsCount\":" + findings.Count + ",\"dryRunReportSaved\":\"" + WdrtSecurityGuard.EscapeJson(safePath) + "\"}");
                 return (originGood && hostGood && guardFs) ? 0 : 1;

@@ -767,7 +767,7 @@ namespace FenroVo.WDRT.Agent
             StringBuilder sb = new StringBuilder();
             sb.Append("{");
             sb.AppendFormat("\"agentId\":\"WDRT-{0}\",", WdrtSecurityGuard.EscapeJson(Environment.MachineName));
-            sb.AppendFormat("\"agentVersion\":\"{0}\",", "2.4.0");
+            sb.AppendFormat("\"agentVersion\":\"{0}\",", WdrtSecurityGuard.AgentVersion);
             sb.AppendFormat("\"hostname\":\"{0}\",", WdrtSecurityGuard.EscapeJson(Environment.MachineName));
             sb.AppendFormat("\"osFamily\":\"{0}\",", WdrtSecurityGuard.EscapeJson(WdrtWindowsCompat.DetectOsFamily()));
             sb.AppendFormat("\"osVersion\":\"{0}\",", WdrtSecurityGuard.EscapeJson(Environment.OSVersion.Version.ToString()));

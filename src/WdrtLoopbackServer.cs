@@ -58,11 +58,11 @@ namespace FenroVo.WDRT.Agent
         {
             if (_running) return;
             _running = true;
-            _listener = new TcpListener(IPAddress.Loopback, 47831);
+            _listener = new TcpListener(IPAddress.Loopback, WdrtSecurityGuard.LoopbackPort);
             _listener.Start();
             _thread = new Thread(ListenLoop) { IsBackground = true };
             _thread.Start();
-            WdrtCoreEngine.AppendAuditLog("LOOPBACK_SERVER_STARTED", "127.0.0.1:" + 47831);
+            WdrtCoreEngine.AppendAuditLog("LOOPBACK_SERVER_STARTED", "127.0.0.1:" + WdrtSecurityGuard.LoopbackPort);
         }
 
         public void Stop()

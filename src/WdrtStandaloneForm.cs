@@ -96,7 +96,7 @@ namespace FenroVo.WDRT.Agent
             this.Controls.Add(header);
 
             LogLine("FenroVo WDRT Standalone & Web-Integrated Agent Initialized.");
-            LogLine("Loopback API bound exclusively to http://127.0.0.1:" + 47831);
+            LogLine("Loopback API bound exclusively to http://127.0.0.1:" + WdrtSecurityGuard.LoopbackPort);
             LogLine("Offline Resilience: Removal operations continue locally even if browser/internet disconnects.");
             LogLine("Enter Pairing PIN [" + _server.ActivePairingPin + "] on https://fenrovo.net/wps-removal or operate directly below.");
 
