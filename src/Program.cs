@@ -64,21 +64,21 @@ namespace FenroVo.WDRT.Agent
                 bool guardFs = WdrtSecurityGuard.IsSafeWpsFileSystemPath(@"C:\Users\Test\AppData\Local\Kingsoft\WPS Office") && !WdrtSecurityGuard.IsSafeWpsFileSystemPath(@"C:\Windows\System32\cmd.exe");
 
                 List<WdrtFinding> findings = WdrtCoreEngine.ExecuteRealSystemScan();
-                string safePath;
-                WdrtCoreEngine.ExecuteResilientLocalRemoval(findings, true, out safePath);
+                string savedPath;
+                WdrtCoreEngine.ExecuteResilientLocalRemoval(findings, true, out savedPath);
 
                 Console.WriteLine("{\"selfTest\":\"PASSED\",\"agentVersion\":\"" + WdrtSecurityGuard.AgentVersion + "\",\"securityGuardsVerified\":" +
                     (originGood && hostGood && guardFs ? "true" : "false") + ",\"systemInfo\":" + WdrtCoreEngine.BuildSystemInfoJson() +
-                    ",\"realFindingsCount\":" + findings.Count + ",\"dryRunReportSaved\":\"" + WdrtSecurityGuard.EscapeJson(safePath) + "\"}");
+                    ",\"realFindingsCount\":" + findings.Count + ",\"dryRunReportSaved\":\"" + WdrtSecurityGuard.EscapeJson(savedPath) + "\"}");
                 return (originGood && hostGood && guardFs) ? 0 : 1;
             }
 
             if (cliScan)
             {
-                List<WdrtFinding> f = WdrtCoreEngine.ExecuteRealSystemScan();
-                string p;
-                var dry = WdrtCoreEngine.ExecuteResilientLocalRemoval(f, true, out p);
-                Console.WriteLine(WdrtCoreEngine.BuildReportJson("CLI-SCAN", f, dry, true));
+                List<WdrtFinding> findings = WdrtCoreEngine.ExecuteRealSystemScan();
+                string savedPath;
+                var dryRunActions = WdrtCoreEngine.ExecuteResilientLocalRemoval(findings, true, out savedPath);
+                Console.WriteLine(WdrtCoreEngine.BuildReportJson("CLI-SCAN", findings, dryRunActions, true));
                 return 0;
             }
 

@@ -210,16 +210,16 @@ namespace FenroVo.WDRT.Agent
                     // The Run keys are read first under the current user and then under the
                     // machine. A matching value in both places gives two separate findings with
                     // different targets.
-                    using (RegistryKey hklm = Registry.CurrentUser.OpenSubKey(rk))
+                    using (RegistryKey hkcu = Registry.CurrentUser.OpenSubKey(rk))
                     {
-                        if (hklm != null)
+                        if (hkcu != null)
                         {
-                            foreach (string valName in hklm.GetValueNames())
+                            foreach (string valName in hkcu.GetValueNames())
                             {
                                 // A null value becomes an empty string, so only its name can
                                 // match. The value data and the value name are both tested,
                                 // lower-cased.
-                                string val = (hklm.GetValue(valName) ?? "").ToString().ToLowerInvariant();
+                                string val = (hkcu.GetValue(valName) ?? "").ToString().ToLowerInvariant();
                                 if (valName.ToLowerInvariant().Contains("wps") || valName.ToLowerInvariant().Contains("kingsoft") || val.Contains("wps") || val.Contains("kingsoft"))
                                 {
                                     findings.Add(new WdrtFinding {
@@ -288,9 +288,9 @@ namespace FenroVo.WDRT.Agent
                     // Office child both appear in the list, so one install can yield nested
                     // findings. Once the parent is deleted, the child's delete finds nothing and
                     // does nothing.
-                    using (RegistryKey hklm = Registry.CurrentUser.OpenSubKey(rh))
+                    using (RegistryKey hkcu = Registry.CurrentUser.OpenSubKey(rh))
                     {
-                        if (hklm != null)
+                        if (hkcu != null)
                         {
                             findings.Add(new WdrtFinding {
                                 Id = "F-REG-" + (counter++).ToString("D2"),
@@ -367,11 +367,11 @@ namespace FenroVo.WDRT.Agent
                     string feKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + ext + @"\UserChoice";
                     // Only the per-user UserChoice value is examined. An extension is reported
                     // when its ProgId contains "wps" in any case.
-                    using (RegistryKey hklm = Registry.CurrentUser.OpenSubKey(feKey))
+                    using (RegistryKey hkcu = Registry.CurrentUser.OpenSubKey(feKey))
                     {
-                        if (hklm != null)
+                        if (hkcu != null)
                         {
-                            string progId = (hklm.GetValue("ProgId") ?? "").ToString();
+                            string progId = (hkcu.GetValue("ProgId") ?? "").ToString();
                             if (progId.ToLowerInvariant().Contains("wps"))
                             {
                                 findings.Add(new WdrtFinding {
@@ -425,8 +425,8 @@ namespace FenroVo.WDRT.Agent
             {
                 // Shortcuts are looked for on both the per-user desktop and the all-users desktop.
                 // The name pattern is matched case-insensitively by the file system.
-                string[] startDirs = { Environment.GetFolderPath(Environment.SpecialFolder.Desktop), Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) };
-                foreach (string sd in startDirs)
+                string[] desktopDirs = { Environment.GetFolderPath(Environment.SpecialFolder.Desktop), Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) };
+                foreach (string sd in desktopDirs)
                 {
                     if (Directory.Exists(sd))
                     {

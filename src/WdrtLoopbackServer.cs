@@ -105,7 +105,7 @@ namespace FenroVo.WDRT.Agent
                     string path = parts[1];
                     string host = "";
                     string origin = "";
-                    string csrfToken = "";
+                    string sessionToken = "";
                     int contentLength = 0;
 
                     string header;
@@ -118,7 +118,7 @@ namespace FenroVo.WDRT.Agent
                             string val = header.Substring(colonIdx + 1).Trim();
                             if (key.Equals("Host", StringComparison.OrdinalIgnoreCase)) host = val;
                             else if (key.Equals("Origin", StringComparison.OrdinalIgnoreCase)) origin = val;
-                            else if (key.Equals("X-WDRT-Session-Token", StringComparison.OrdinalIgnoreCase)) csrfToken = val;
+                            else if (key.Equals("X-WDRT-Session-Token", StringComparison.OrdinalIgnoreCase)) sessionToken = val;
                             else if (key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) int.TryParse(val, out contentLength);
                         }
                     }
@@ -198,7 +198,7 @@ namespace FenroVo.WDRT.Agent
                     }
 
                     // Require Session Token for sensitive action endpoints
-                    if (!SessionApproved || !string.Equals(csrfToken, ActiveSessionToken, StringComparison.Ordinal))
+                    if (!SessionApproved || !string.Equals(sessionToken, ActiveSessionToken, StringComparison.Ordinal))
                     {
                         WriteHttpResponse(stream, 401, origin, "{\"success\":false,\"error\":\"Unauthorized session token\"}");
                         return;
@@ -218,10 +218,10 @@ namespace FenroVo.WDRT.Agent
                     {
                         bool dryRun = body.Contains("\"dryRun\":true");
                         List<WdrtFinding> findings = WdrtCoreEngine.ExecuteRealSystemScan();
-                        string safePath;
-                        List<WdrtActionResult> ops = WdrtCoreEngine.ExecuteResilientLocalRemoval(findings, dryRun, out safePath);
-                        string restore = WdrtCoreEngine.BuildReportJson("WDRT-RMV-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"), findings, ops, dryRun);
-                        WriteHttpResponse(stream, 200, origin, "{\"success\":true,\"savedPath\":\"" + WdrtSecurityGuard.EscapeJson(safePath) + "\",\"report\":" + restore + "}");
+                        string savedPath;
+                        List<WdrtActionResult> ops = WdrtCoreEngine.ExecuteResilientLocalRemoval(findings, dryRun, out savedPath);
+                        string reportJson = WdrtCoreEngine.BuildReportJson("WDRT-RMV-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"), findings, ops, dryRun);
+                        WriteHttpResponse(stream, 200, origin, "{\"success\":true,\"savedPath\":\"" + WdrtSecurityGuard.EscapeJson(savedPath) + "\",\"report\":" + reportJson + "}");
                         return;
                     }
 
