@@ -96,8 +96,7 @@ namespace FenroVo.WDRT.Agent
                 {
                     // Each process name is queried on its own, so a failure for one name does not
                     // stop the others. One finding is added per running instance.
-                    Process[] pArr = Process.GetProcessesByName(procName);
-                    foreach (Process p in pArr)
+                    foreach (Process p in Process.GetProcessesByName(procName))
                     {
                         findings.Add(new WdrtFinding {
                             Id = "F-PROC-" + (counter++).ToString("D2"),
@@ -574,12 +573,11 @@ namespace FenroVo.WDRT.Agent
                     }
                     else if (f.Category == "startup")
                     {
-                        string tgt = f.TargetLocation;
                         // The target is built by the scan as "HKCU\<run key>::<value name>" or
                         // "HKLM\<run key>::<value name>". A value name that itself contains "::"
                         // gives more than two parts, and nothing is deleted in that case, although
                         // the action is still reported as executed.
-                        string[] parts = tgt.Split(new[] { "::" }, StringSplitOptions.None);
+                        string[] parts = f.TargetLocation.Split(new[] { "::" }, StringSplitOptions.None);
                         if (parts.Length == 2)
                         {
                             string path = parts[0];
